@@ -95,6 +95,33 @@ internal static partial class ClipboardFolders {
         return path;
     }
 
+    /// <summary>
+    /// Makes the root, readable by this user alone, and at most once per SweepEvery deletes what
+    /// earlier runs left there: copies from elsewhere after a day, copies made here after a week.
+    /// </summary>
+    private static void Prepare(string root) {
+        if (OperatingSystem.IsWindows()) {
+            Directory.CreateDirectory(root);
+        } else {
+            Directory.CreateDirectory(root, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        List<string> old;
+        lock (Gate) {
+            var now = Environment.TickCount64;
+            if (Cleaned.TryGetValue(root, out var last) && now - last < SweepEvery.TotalMilliseconds) {
+                return;
+            }
+            Cleaned[root] = now;
+            old = new DirectoryInfo(root).EnumerateFileSystemInfos()
+                .Where(e => !Applied.Contains(e.FullName) && !Outgoing.Contains(e.FullName)
+                    && DateTime.UtcNow - e.LastWriteTimeUtc > TimeSpan.FromDays(e.Name.StartsWith(OutPrefix) ? 7 : 1))
+                .Select(e => e.FullName).ToList();
+        }
+        foreach (var path in old) {
+            Delete(path);
+        }
+    }
+
     /// this batch's folder is in use: goes before the oldest one, if they came to two
     public static void Used(string folder) {
         foreach (var old in Keep(folder)) {

@@ -251,7 +251,7 @@ internal sealed class Link : IDisposable
             for (int i = _queue.Count; i > 0; i--)
             {
                 var item = _queue.Dequeue();
-                if (item.Type is Msg.ClipText or Msg.ClipDragStart) (dropped ??= new()).Add(item); // late clipboard: too stale to be worth anything
+                if (item.Type == Msg.Clipboard) (dropped ??= new()).Add(item); // late clipboard: too stale to be worth anything
                 else _queue.Enqueue(item);
             }
             // Wakes the writer, which returns once it finds both queues empty.

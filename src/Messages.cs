@@ -87,6 +87,8 @@ enum SoundCode : byte
     TurnedOff,
     Unavailable,
     TooSlow,
+    NeedsRestart,
+    Busy,
 }
 
 enum SampleKind

@@ -206,10 +206,10 @@ internal static class ServicePlan {
         // Planned whether or not the service exists, so clean-up still runs after a partial
         // install.
         steps.Add(new(ServiceStep.RemoveFirewallRule, "removing its firewall rule"));
-        steps.Add(new(ServiceStep.SaveHostSettings, "handing the host settings back"));
-        steps.Add(new(ServiceStep.RemoveDataFolder, "deleting its settings folder"));
+        steps.Add(new(ServiceStep.ExportHostSettings, "handing the host settings back"));
+        steps.Add(new(ServiceStep.DeleteDataFolder, "deleting its settings folder"));
         // The program file is deleted after every other step has had its turn.
-        steps.Add(new(ServiceStep.RemoveExe, "deleting QuaraTra from Program Files")); // last
+        steps.Add(new(ServiceStep.DeleteProgramFolder, "deleting QuaraTra from Program Files")); // last
         return steps;
     }
 

@@ -637,6 +637,107 @@ public sealed partial class Settings
     public bool Save() => Save(false);
 
     /// <summary>
+    /// Writes the settings under the lock file (taken here unless the caller holds it): what
+    /// another process wrote since the file was read is merged in first, then the file is replaced
+    /// in one move. Returns false, raising SaveFailed, when it couldn't be written.
+    /// </summary>
+    bool Save(bool holdsLock)
+    {
+        if (!Persist)
+        {
+            return false;
+        }
+        try
+        {
+            using FileStream? held = holdsLock ? null : LockForSaving(_file);
+            JsonObject? theirs = null;
+            try
+            {
+                theirs = ReadFile(_file);
+            }
+            catch (JsonException)
+            {
+                // A damaged file is overwritten with ours.
+            }
+            JsonObject merged;
+            lock (_gate)
+            {
+                JsonObject ours = JsonSerializer.SerializeToNode(this, JsonOpts)!.AsObject();
+                merged = theirs != null && _disk != null ? (JsonObject)Merge(_disk, theirs, ours)! : ours;
+                if (!JsonNode.DeepEquals(merged, ours))
+                {
+                    Apply(merged);
+                }
+            }
+            string temp = _file + ".new";
+            File.WriteAllText(temp, merged.ToJsonString(JsonOpts));
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
+            File.Move(temp, _file, true);
+            _disk = merged;
+            _diskStamp = Stamp(_file);
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or SettingsBusyException)
+        {
+            Log.Write("Settings could not be saved: " + e.Message);
+            SaveFailed?.Invoke(e.Message);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Takes in what another process saved since the file was last read or written, keeping this
+    /// process's own changes since then. A file busy being written is tried again shortly.
+    /// </summary>
+    void Refresh()
+    {
+        if (!Persist || _disk == null)
+        {
+            return;
+        }
+        var stamp = Stamp(_file);
+        if (stamp == _diskStamp || stamp == default || stamp == _damagedStamp)
+        {
+            return;
+        }
+        JsonObject? theirs;
+        try
+        {
+            theirs = ReadFile(_file);
+        }
+        catch (JsonException e)
+        {
+            _damagedStamp = stamp;
+            Log.Write("Settings file is damaged, keeping the settings in use: " + e.Message);
+            return;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            if (Interlocked.Exchange(ref _refreshQueued, 1) == 0)
+            {
+                Task.Delay(200).ContinueWith(_ => RefreshQueued());
+            }
+            return;
+        }
+        if (theirs == null)
+        {
+            return;
+        }
+        lock (_gate)
+        {
+            JsonObject ours = JsonSerializer.SerializeToNode(this, JsonOpts)!.AsObject();
+            if (Apply((JsonObject)Merge(_disk, theirs, ours)!))
+            {
+                _disk = theirs;
+                _diskStamp = stamp;
+            }
+        }
+    }
+
+    /// <summary>
     /// A missing file, or one whose details can't be read, gives the default pair, which Load
     /// treats as no file.
     /// </summary>

@@ -75,7 +75,7 @@ internal sealed partial class AgentConnection(Stream stream) : IDisposable
 
         // Our hello is written synchronously, bypassing the outbox; if that write fails, null is
         // returned without waiting for the reading task.
-        if (!Write(AgentProtocol.Encode(new AgentHello(AgentProtocol.Version, appVersion, Admin: true))))
+        if (!Write(AgentProtocol.Encode(new AgentHello(AgentProtocol.Version, appVersion, ClipboardFiles: true))))
         {
             return null;
         }
@@ -267,4 +267,21 @@ internal sealed partial class AgentConnection(Stream stream) : IDisposable
     }
 
     public void Dispose() { Close(); }
+
+    /// <summary>
+    /// Closes once: later Sends refuse, the queue is dropped, the stream is closed so ReadLoop
+    /// ends, and Closed is raised.
+    /// </summary>
+    private void Close()
+    {
+        if (Interlocked.Exchange(ref _closed, 1) != 0) return;
+        lock (_sending)
+        {
+            _outbox.Clear();
+            _queued = 0;
+        }
+        try { _stream.Dispose(); }
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+        Closed?.Invoke();
+    }
 }

@@ -2,8 +2,6 @@
  * Declares sealed positional records, each deriving from AgentMessage, so each gets value equality
  * and read-only properties from its constructor parameters.
  */
-using QuaraTra.Protocol;
-using QuaraTra.App;
 
 namespace QuaraTra.Host;
 

@@ -531,7 +531,7 @@ internal static class SessionLock
         bool? locked = null;
         // The logind route needs the Logind way, a session id and a loginctl that exits 0;
         // otherwise control goes straight to xdg-screensaver.
-        if (choice.Way == LockTarget.Way.Logind && id != null && Run(null, "loginctl", "lock-session", id) != null)
+        if (choice.Way == LockTarget.Way.Session && id != null && Run(null, "loginctl", "lock-session", id) != null)
         {
             acted = true;
             locked = WaitUntilLocked(id, graphical);

@@ -112,4 +112,21 @@ internal sealed partial class SystemdInhibit : IDisposable
             }
         }
     }
+
+    /// <summary>Closes cat's stdin, so cat ends and systemd-inhibit lets go of the lock.</summary>
+    public void Dispose()
+    {
+        Process? p;
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            p = _process;
+            _process = null;
+        }
+        if (p == null) return;
+        try { p.StandardInput.Close(); p.WaitForExit(2000); }
+        catch (Exception) { /* already gone */ }
+        p.Dispose();
+    }
 }
