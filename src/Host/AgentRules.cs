@@ -52,8 +52,8 @@ internal static class AgentRules
     public static ClipboardContent? CopiedContent(AgentClipboardChanged changed)
     {
         // Text outside 1 to 1,000,000 characters is dropped rather than refused, so files or an
-        // image can still be relayed without it; Text is read without a null check.
-        string? text = changed.Text.Length is > 0 and <= 1_000_000 ? changed.Text : null;
+        // image can still be relayed without it; a null Text counts as none.
+        string? text = changed.Text?.Length is > 0 and <= 1_000_000 ? changed.Text : null;
 
         // Files win over an image, and an image over text; a single bad path rejects the whole
         // list, and the text kept above travels with files but is dropped alongside an image.
