@@ -120,7 +120,7 @@ internal sealed class ClipboardShare {
         if (Interlocked.Exchange(ref _said, value) == value && !always) {
             return;
         }
-        _link.Send(Msg.ClipboardKinds, Payload(kinds));
+        _link.Send(Msg.ClipboardAccepts, Payload(kinds));
     }
 
     public void Send(ClipboardContent content) {

@@ -272,7 +272,7 @@ internal sealed partial class AgentConnection(Stream stream) : IDisposable
     /// Closes once: later Sends refuse, the queue is dropped, the stream is closed so ReadLoop
     /// ends, and Closed is raised.
     /// </summary>
-    private void Close()
+    public void Close()
     {
         if (Interlocked.Exchange(ref _closed, 1) != 0) return;
         lock (_sending)
