@@ -19,7 +19,6 @@ internal static partial class Program
         {
             Sound = new PulseSoundSource(),
         };
-        ClipboardHub.Backend = new XClipboard();
         if (Terminal)
         {
             server.ApprovalHandler = Approve;
