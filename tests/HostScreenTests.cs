@@ -40,5 +40,6 @@ public class HostScreenTests
         var text = seen.ToString();
         Assert.Contains("ButtonPress", text);
         Assert.Contains("keycode 38", text);
+        Assert.True(text.IndexOf("KeyPress") < text.IndexOf("KeyRelease"), "the key goes down first");
     }
 }
