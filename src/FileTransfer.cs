@@ -146,7 +146,7 @@ sealed class FileTransfer : IDisposable
         }
         o.Total = o.Files.Sum(f => f.Length);
         string fault = o.Files.Length == 0 ? "There was nothing to send."
-            : clipboard && (o.Files.Length > ClipboardLimits.MaxFiles || o.Total > ClipboardLimits.MaxBytes) ? ClipboardLimits.TooLarge
+            : clipboard ? NotTaken(o.Files.Length, o.Total)
             : null;
         if (fault != null)
         {

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Net;
 using QuaraTra.Host;
 using QuaraTra.Linux;
 using Xunit;
@@ -12,11 +11,7 @@ public class HostScreenTests
     [Fact]
     public void ViewerSeesTheDisplayAndItsClickAndKeyReachAnXClient()
     {
-        var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "qt-" + Guid.NewGuid().ToString("N"), "settings.json"));
-        HostSettingsCommand.Apply(settings, ["set-password"], () => "pw", false);
-        HostServer.TestListenAddress = IPAddress.Loopback;
-        using var server = new HostServer(settings, new LinuxPlatform(XDisplay.Name), 0);
-        server.Start(true);
+        using var server = SignInTests.Host("pw", platform: new LinuxPlatform(XDisplay.Name));
         // A window that prints what reaches it, under where the viewer clicks.
         using var xev = Process.Start(new ProcessStartInfo("stdbuf", "-oL xev -geometry 200x200+0+0") { RedirectStandardOutput = true })!;
         var seen = new System.Text.StringBuilder();

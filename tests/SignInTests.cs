@@ -6,13 +6,13 @@ namespace QuaraTra.Tests;
 
 public class SignInTests
 {
-    /// <summary>A host with a password on a loopback port; the screen is never reached here.</summary>
-    static HostServer Host(string password, bool incoming = true)
+    /// <summary>A host with a password on a loopback port; without a platform the screen is never reached.</summary>
+    internal static HostServer Host(string password, bool incoming = true, IHostPlatform platform = null)
     {
         var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "qt-" + Guid.NewGuid().ToString("N"), "settings.json"));
         Assert.Equal(0, HostSettingsCommand.Apply(settings, ["incoming", incoming ? "on" : "off", "set-password"], () => password, false).ExitCode);
         HostServer.TestListenAddress = IPAddress.Loopback;
-        var server = new HostServer(settings, null!, 0);
+        var server = new HostServer(settings, platform!, 0);
         server.Start(true);
         Assert.Null(server.StartError);
         return server;
