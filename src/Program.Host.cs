@@ -24,6 +24,7 @@ internal static partial class Program
             server.ApprovalHandler = Approve;
             server.PickFilesHandler = PickFiles;
         }
+        ClipboardHub.Backend = new XClipboard(Environment.GetEnvironmentVariable("DISPLAY") ?? ":0");
         server.Start();
         if (server.StartError != null)
         {
