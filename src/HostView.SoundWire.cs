@@ -56,7 +56,8 @@ internal static class SoundWire {
     }
 
     /// <summary>What State wrote: false for empty and for Ready without exactly a ticket
-    /// after it. The other codes are read as they are and any other byte as Busy.</summary>
+    /// after it. Of the other codes, Unavailable and NeedsRestart are read as they are and
+    /// any other byte as Busy.</summary>
     public static bool TryReadState(ReadOnlySpan<byte> p, out SoundCode code, out byte[]? ticket) {
         code = SoundCode.Unavailable;
         ticket = null;
@@ -67,8 +68,9 @@ internal static class SoundWire {
             ticket = p[1..].ToArray();
             return true;
         }
-        // A byte that is no SoundCode still returns true, but reads as Busy.
-        code = p[0] is (byte)SoundCode.TurnedOff or (byte)SoundCode.Unavailable or (byte)SoundCode.TooSlow or (byte)SoundCode.NeedsRestart
+        // Any byte other than Ready, Unavailable and NeedsRestart still returns true, but reads as
+        // Busy.
+        code = p[0] is (byte)SoundCode.Unavailable or (byte)SoundCode.NeedsRestart
             ? (SoundCode)p[0] : SoundCode.Busy;
         return true;
     }
