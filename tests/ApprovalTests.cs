@@ -1,4 +1,3 @@
-using System.Net;
 using QuaraTra.Host;
 using Xunit;
 
@@ -6,22 +5,10 @@ namespace QuaraTra.Tests;
 
 public class ApprovalTests
 {
-    /// A host with the password "pw" and `ask on|off`, on a loopback port.
-    static HostServer Host(string ask)
-    {
-        var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "qt-" + Guid.NewGuid().ToString("N"), "settings.json"));
-        Assert.Equal(0, HostSettingsCommand.Apply(settings, ["ask", ask, "set-password"], () => "pw", false).ExitCode);
-        HostServer.TestListenAddress = IPAddress.Loopback;
-        var server = new HostServer(settings, null!, 0);
-        server.Start(true);
-        Assert.Null(server.StartError);
-        return server;
-    }
-
     [Fact]
     public async Task AskOnSignsInOnYesAndDeniesOnNoOnePromptAtATime()
     {
-        using var server = Host("on");
+        using var server = SignInTests.Host("pw", true, null, "ask", "on");
         long shift = 0;
         server.Clock = () => Environment.TickCount64 + shift;
         var asked = new List<ApprovalRequest>();
@@ -52,7 +39,7 @@ public class ApprovalTests
     [Fact]
     public void AskOffWantsThePasswordAndTheFifthWrongOneLocksOutForAMinute()
     {
-        using var server = Host("off");
+        using var server = SignInTests.Host("pw", true, null, "ask", "off");
         long shift = 0;
         server.Clock = () => Environment.TickCount64 + shift;
         using (var none = Viewer.SignIn(server.Port)) Assert.Equal(AuthCode.PasswordRequired, none.Code);

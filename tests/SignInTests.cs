@@ -6,11 +6,11 @@ namespace QuaraTra.Tests;
 
 public class SignInTests
 {
-    /// <summary>A host with a password on a loopback port; without a platform the screen is never reached.</summary>
-    internal static HostServer Host(string password, bool incoming = true, IHostPlatform platform = null)
+    /// <summary>A host with a password and any more setting words on a loopback port; without a platform the screen is never reached.</summary>
+    internal static HostServer Host(string password, bool incoming = true, IHostPlatform platform = null, params string[] words)
     {
         var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "qt-" + Guid.NewGuid().ToString("N"), "settings.json"));
-        Assert.Equal(0, HostSettingsCommand.Apply(settings, ["incoming", incoming ? "on" : "off", "set-password"], () => password, false).ExitCode);
+        Assert.Equal(0, HostSettingsCommand.Apply(settings, ["incoming", incoming ? "on" : "off", .. words, "set-password"], () => password, false).ExitCode);
         HostServer.TestListenAddress = IPAddress.Loopback;
         var server = new HostServer(settings, platform!, 0);
         server.Start(true);
