@@ -15,8 +15,8 @@ internal static unsafe class X11
     [DllImport(LibX11)] private static extern IntPtr XOpenDisplay(string? name);
     [DllImport(LibX11)] private static extern int XCloseDisplay(IntPtr display);
     [DllImport(LibX11)] private static extern int XConnectionNumber(IntPtr display);
-    [DllImport(LibX11)] private static extern int XPending(IntPtr display);
-    [DllImport(LibX11)] private static extern int XNextEvent(IntPtr display, void* ev);
+    [DllImport(LibX11)] public static extern int XPending(IntPtr display);
+    [DllImport(LibX11)] public static extern int XNextEvent(IntPtr display, void* ev);
     [DllImport(LibX11)] public static extern int XFlush(IntPtr display);
     [DllImport(LibX11)] public static extern int XQueryExtension(IntPtr display, string name, int* opcode, int* firstEvent, int* firstError);
 

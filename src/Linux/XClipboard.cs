@@ -26,8 +26,6 @@ internal sealed unsafe class XClipboard : IClipboardBackend
 
     [DllImport(LibX11)] private static extern IntPtr XDefaultRootWindow(IntPtr display);
     [DllImport(LibX11)] private static extern IntPtr XInternAtom(IntPtr display, string name, int onlyIfExists);
-    [DllImport(LibX11)] private static extern int XPending(IntPtr display);
-    [DllImport(LibX11)] private static extern int XNextEvent(IntPtr display, void* ev);
     [DllImport(LibXfixes)] private static extern int XFixesQueryExtension(IntPtr display, out int eventBase, out int errorBase);
     [DllImport(LibXfixes)] private static extern void XFixesSelectSelectionInput(IntPtr display, IntPtr window, IntPtr selection, ulong mask);
 
@@ -152,9 +150,9 @@ internal sealed unsafe class XClipboard : IClipboardBackend
             while (!stop.WaitHandle.WaitOne(WatchMs) && !X11.HungUp(d))
             {
                 bool copied = false;
-                while (XPending(d) > 0)
+                while (X11.XPending(d) > 0)
                 {
-                    XNextEvent(d, ev);
+                    X11.XNextEvent(d, ev);
                     copied |= *(int*)ev == eventBase; // XFixesSelectionNotify
                 }
                 if (copied) Copied();
