@@ -111,18 +111,7 @@ public class SoundTests
     static Link Join(int port, byte[] ticket)
     {
         var link = new Link(new TcpClient("127.0.0.1", port), 20000);
-        using var keys = new SessionKeys();
-        Assert.True(link.Read(out _, out var buffer, out int length, 8192));
-        var hostHello = buffer.AsSpan(0, length).ToArray();
-        Link.Return(buffer);
-        var r = new BinaryReader(new MemoryStream(hostHello));
-        r.ReadUInt16(); r.ReadString(); r.ReadString(); r.ReadBytes(16 + 1 + 16);
-        var hostPublic = r.ReadBytes(r.ReadUInt16());
-        byte[] hello = [2, 0, (byte)keys.PublicKey.Length, (byte)(keys.PublicKey.Length >> 8), .. keys.PublicKey];
-        link.Send(Msg.Hello, hello);
-        var (hostSends, viewerSends) = keys.Derive(hostPublic, Auth.Transcript(hostHello, hello));
-        link.EncryptSends(hostSends);
-        link.DecryptReceives(viewerSends);
+        Viewer.Hello(link);
         link.Send(Msg.JoinSound, ticket);
         return link;
     }

@@ -28,14 +28,17 @@ sealed class Viewer : IDisposable
         return viewer;
     }
 
-    void Handshake(string? password, byte[]? token, bool remember)
+    /// <summary>Says hello with a fresh key and switches the link to the session keys: the host's flags, its salt and the transcript.</summary>
+    internal static (byte Flags, byte[] Salt, byte[] Transcript) Hello(Link link)
     {
         using var keys = new SessionKeys();
-        var (type, hostHello) = Next();
+        Assert.True(link.Read(out var type, out var buffer, out int length, 8192));
+        var hostHello = buffer.AsSpan(0, length).ToArray();
+        Link.Return(buffer);
         Assert.Equal(Msg.Hello, type);
         var r = new BinaryReader(new MemoryStream(hostHello), Encoding.UTF8);
         r.ReadUInt16(); r.ReadString(); r.ReadString(); r.ReadBytes(16);
-        Flags = r.ReadByte();
+        var flags = r.ReadByte();
         var salt = r.ReadBytes(16);
         var hostPublic = r.ReadBytes(r.ReadUInt16());
         var hello = new MemoryStream();
@@ -44,11 +47,17 @@ sealed class Viewer : IDisposable
             w.Write((ushort)2);
             Blob(w, keys.PublicKey);
         }
-        Link.Send(Msg.Hello, hello.ToArray());
+        link.Send(Msg.Hello, hello.ToArray());
         var transcript = Auth.Transcript(hostHello, hello.ToArray());
         var (hostSends, viewerSends) = keys.Derive(hostPublic, transcript);
-        Link.EncryptSends(hostSends);
-        Link.DecryptReceives(viewerSends);
+        link.EncryptSends(hostSends);
+        link.DecryptReceives(viewerSends);
+        return (flags, salt, transcript);
+    }
+
+    void Handshake(string? password, byte[]? token, bool remember)
+    {
+        (Flags, var salt, var transcript) = Hello(Link);
         Link.Send(Msg.AuthRequest, w =>
         {
             w.Write(Id);
@@ -58,9 +67,9 @@ sealed class Viewer : IDisposable
             Blob(w, token == null ? [] : Auth.Proof(token, transcript, Id));
             w.Write(remember);
         });
-        (type, var reply) = Next();
+        var (type, reply) = Next();
         Assert.Equal(Msg.AuthResult, type);
-        r = new BinaryReader(new MemoryStream(reply), Encoding.UTF8);
+        var r = new BinaryReader(new MemoryStream(reply), Encoding.UTF8);
         Code = (AuthCode)r.ReadByte();
         Message = r.ReadString();
         Token = r.ReadBytes(r.ReadUInt16());
