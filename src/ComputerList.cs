@@ -85,17 +85,21 @@ internal static class ComputerList
         var list = new List<ListedComputer>();
         // Ids already given a row, so each id appears once however often it's passed in.
         var shown = new HashSet<string>();
+        // The first saved host of each id, so an online computer that was added carries it.
+        var saved = new Dictionary<string, KnownHost>();
+        foreach (var host in known) { saved.TryAdd(host.Id, host); }
         foreach (var peer in peers)
         {
             // A repeated peer id keeps its first row.
             if (!shown.Add(peer.Id)) { continue; }
-            list.Add(new ListedComputer(peer.Id, nameOf(peer.Id) ?? peer.Name, peer.Name,
-                peer, null, favourites.Contains(peer.Id)));
+            saved.TryGetValue(peer.Id, out var added);
+            list.Add(new ListedComputer(peer.Id, nameOf(peer.Id) ?? added?.Name ?? peer.Name, peer.Name,
+                peer, added, favourites.Contains(peer.Id)));
         }
         foreach (var host in known)
         {
-            // An added computer that is also online already has its peer row, so that row carries
-            // Known as null and the saved host's name is used only if nameOf has none.
+            // An added computer that is also online already has its peer row, which carries the
+            // saved host as Known and its saved name if nameOf has none.
             if (!shown.Add(host.Id)) { continue; }
             list.Add(new ListedComputer(host.Id, nameOf(host.Id) ?? host.Name, host.Name,
                 null, host, favourites.Contains(host.Id)));

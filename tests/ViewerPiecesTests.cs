@@ -57,7 +57,7 @@ public class ViewerPiecesTests
         var list = ComputerList.Build([Online("b", "Bee"), Online("c", "Cee"), Online("b", "Again")], known,
             ["c"], id => id == "z" ? "Zed" : null);
         Assert.Equal(["c", "b", "z"], list.Select(c => c.Id));
-        Assert.Equal(("Bee", false, null), (list[1].Name, list[1].Offline, list[1].Known));
+        Assert.Equal(("Old b", false, known[0]), (list[1].Name, list[1].Offline, list[1].Known));
         Assert.Equal(("Zed", "attic", true), (list[2].Name, list[2].OwnName, list[2].Offline));
 
         Assert.Equal(("Not accepting", false), ComputerList.Access(Online("a", "A", incoming: false, password: true), true));
