@@ -314,8 +314,9 @@ internal sealed class SoundHub : IDisposable
         // Settled counts a disposed hub as settled only when no capture is running, so the Settle
         // below stops a running one.
         _disposed = true;
-        lock (_lock) StopRetrying();
+        lock (_lock) { StopRetrying(); _retry.Dispose(); }
         _grace.Change(Timeout.Infinite, Timeout.Infinite);
+        _grace.Dispose();
         Settle();
     }
 }
