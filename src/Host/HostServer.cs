@@ -747,7 +747,7 @@ internal sealed class HostServer : IDisposable
                     if (++_promptsRefused >= PromptStrikes)
                     {
                         //Prompts from unknown addresses pause for 30 s, doubling up to 10 minutes.
-                        var pause = Math.Min(600, 30 << Math.Min(5, _promptsRefused - 3));
+                        var pause = Math.Min(600, 30 << Math.Min(5, _promptsRefused - PromptStrikes));
                         _promptsPausedUntil = now + pause * 1000L;
                         Log.Write($"{_promptsRefused} connection requests in a row were not allowed; no more are shown for {pause} s");
                     }
@@ -861,11 +861,11 @@ internal sealed class HostServer : IDisposable
 
     private void ReviewSound()
     {
-        var changed = _settings.AllowSound ? 1 : 0;
+        var allowSound = _settings.AllowSound ? 1 : 0;
         // Logs only when the value differs from the one last logged.
-        if (Interlocked.Exchange(ref _allowSoundLogged, changed) != changed)
+        if (Interlocked.Exchange(ref _allowSoundLogged, allowSound) != allowSound)
         {
-            Log.Write(changed == 1
+            Log.Write(allowSound == 1
                 ? "Let viewers hear sound: switched on"
                 : "Let viewers hear sound: switched off, sound stops for every viewer");
         }
