@@ -46,12 +46,12 @@ internal sealed class PendingChanges
     public bool TakeInto(List<Rectangle> into)
     {
         into.Clear();
-        // The local `all` is the inverse of _all: true means only the listed areas are due. True
+        // The local `partial` is the inverse of _all: true means only the listed areas are due. True
         // with an empty list means nothing changed.
-        var all = !_all;
-        if (all) into.AddRange(_areas);
+        var partial = !_all;
+        if (partial) into.AddRange(_areas);
         _all = false;
         _areas.Clear();
-        return all;
+        return partial;
     }
 }
