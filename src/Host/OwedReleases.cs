@@ -84,9 +84,9 @@ internal sealed class OwedReleases
             Log.Write($"Gave up on {abandoned} key or button release(s) Windows would not take: still blocked after {GiveUpMs / 60000} minutes");
     }
 
-    private void Drop((int, long) key, Owed sent)
+    private void Drop((int, long) key, Owed release)
     {
-        lock (_owed) if (_owed.TryGetValue(key, out var current) && current == sent) _owed.Remove(key);
+        lock (_owed) if (_owed.TryGetValue(key, out var current) && current == release) _owed.Remove(key);
     }
 
     private void Tick()
