@@ -46,7 +46,7 @@ static class TileCodec
             // goes out as four little-endian bytes.
             var buffer = ArrayPool<byte>.Shared.Rent(4);
             BinaryPrimitives.WriteUInt32LittleEndian(buffer, color);
-            return new EncodedRect(r, 2, buffer, 4);
+            return new EncodedRect(r, Proto.EncSolid, buffer, 4);
         }
 
         // SetLength(0) before each encoder call below discards whatever the previous tile or
@@ -63,7 +63,7 @@ static class TileCodec
             scratch.SetLength(0);
             jpeg.Encode(p, stride, r.Width, r.Height, quality, scratch);
             // Copied out of scratch because the lossless attempt next reuses the same stream.
-            var fallback = Copy(r, 1, scratch);
+            var fallback = Copy(r, Proto.EncJpeg, scratch);
 
             scratch.SetLength(0);
             // The budget is the smaller of 0.75 bytes per pixel and the JPEG size times
@@ -75,7 +75,7 @@ static class TileCodec
                 // The losing JPEG's rented buffer goes back to the pool here, since only the
                 // lossless copy is handed on.
                 ArrayPool<byte>.Shared.Return(fallback.Buffer);
-                return Copy(r, 3, scratch);
+                return Copy(r, Proto.EncLossless, scratch);
             }
             // Lossless went over budget; the partial deflate data left in scratch is discarded by
             // the next SetLength(0).
@@ -92,14 +92,14 @@ static class TileCodec
             // Reached when tryLossless is set but losslessVsJpeg is not positive, or when there is
             // no JPEG encoder; an over-budget result falls through to JPEG below.
             if (EncodeLossless(p, stride, r.Width, r.Height, scratch, budget) || jpeg is null)
-                return Copy(r, 3, scratch);
+                return Copy(r, Proto.EncLossless, scratch);
         }
 
         // Clears any partial lossless output. JPEG is also the only path taken when tryLossless is
         // false and an encoder exists.
         scratch.SetLength(0);
         jpeg.Encode(p, stride, r.Width, r.Height, quality, scratch);
-        return Copy(r, 1, scratch);
+        return Copy(r, Proto.EncJpeg, scratch);
     }
 
     /// <summary>
