@@ -201,14 +201,14 @@ static class TileCodec
             // and picks the last lane for the next vector.
             var broadcast = Vector128.Create(
                 (byte)0, 1, 2, 128, 3, 4, 5, 128, 6, 7, 8, 128, 9, 10, 11, 128);
-            var two12 = Vector128.Create(
+            var byOneLane = Vector128.Create(
                 (byte)128, 128, 128, 128, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11);
-            var three12 = Vector128.Create(
+            var byTwoLanes = Vector128.Create(
                 (byte)128, 128, 128, 128, 128, 128, 128, 128, 0, 1, 2, 3, 4, 5, 6, 7);
             var gather = Vector128.Create(
                 (byte)12, 13, 14, 15, 12, 13, 14, 15, 12, 13, 14, 15, 12, 13, 14, 15);
             var alpha = Vector128.Create(0xFF000000u).AsByte();
-            var zero = Vector128<byte>.Zero;
+            var total = Vector128<byte>.Zero;
 
             // Same bound as in DeltaRow: the 16-byte load from src + x * 3 must stay within the
             // row's w * 3 bytes.
@@ -219,16 +219,16 @@ static class TileCodec
                 // d1+d2, d2+d3, and the next gives d0, d0+d1, d0+d1+d2, d0+..+d3. Byte lanes add
                 // modulo 256 with no carry between channels, matching DeltaRow's wrapping
                 // subtraction.
-                value += Simd.Shuffle(value, two12);
-                value += Simd.Shuffle(value, three12);
-                (value + zero | alpha).AsUInt32()
+                value += Simd.Shuffle(value, byOneLane);
+                value += Simd.Shuffle(value, byTwoLanes);
+                (value + total | alpha).AsUInt32()
                     .Store(dst + x);
 
-                // zero is the running total: the group's last lane is copied to all four lanes and
+                // total is the running total: the group's last lane is copied to all four lanes and
                 // added, so the next group starts from the last decoded pixel.
-                zero = zero + Simd.Shuffle(value, gather);
+                total = total + Simd.Shuffle(value, gather);
             }
-            carry = zero.AsUInt32().ToScalar();
+            carry = total.AsUInt32().ToScalar();
         }
 
         // The first delta byte accumulates into r and is placed in the low byte, which restores
