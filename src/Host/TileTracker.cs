@@ -218,10 +218,10 @@ internal sealed class TileTracker : IDisposable
                 int x = col * Size * 4;
                 int n = Math.Min(Size, Width - col * Size) * 4;
                 bool differs = false;
-                // excuse turns true at the first byte beyond shades. That ends the tile's scan and
+                // beyond turns true at the first byte beyond shades. That ends the tile's scan and
                 // leaves the tile untouched in frame as a real change.
-                bool excuse = false;
-                for (int y = y0; y < y1 && !excuse; y++)
+                bool beyond = false;
+                for (int y = y0; y < y1 && !beyond; y++)
                 {
                     byte* a = f + (long)y * frameStride + x;
                     byte* b = _prev + (long)y * Stride + x;
@@ -231,21 +231,21 @@ internal sealed class TileTracker : IDisposable
                         int k = 0;
                         // Stops the tile on its first byte beyond the band. The ragged tail keeps the per-byte
                         // test so no byte past n is read.
-                        for (; k + Vector128<byte>.Count <= n && !excuse; k += Vector128<byte>.Count)
+                        for (; k + Vector128<byte>.Count <= n && !beyond; k += Vector128<byte>.Count)
                         {
                             var va = Vector128.Load(a + k);
                             var vb = Vector128.Load(b + k);
                             var diff = Vector128.Max(va, vb) - Vector128.Min(va, vb);
-                            excuse = Vector128.GreaterThanAny(diff, limit);
+                            beyond = Vector128.GreaterThanAny(diff, limit);
                         }
-                        for (; k < n && !excuse; k++)
-                            excuse = Math.Abs(a[k] - b[k]) > shades;
+                        for (; k < n && !beyond; k++)
+                            beyond = Math.Abs(a[k] - b[k]) > shades;
                     }
                 }
                 // Tiles that match exactly are not counted. A tile that differed but stayed within
                 // the band is overwritten with the kept pixels, so a following Diff sees it as
                 // unchanged; the kept copy itself is not changed.
-                if (!differs || excuse) continue;
+                if (!differs || beyond) continue;
                 for (int y = y0; y < y1; y++)
                     Buffer.MemoryCopy(_prev + (long)y * Stride + x, f + (long)y * frameStride + x, n, n);
                 excused++;
