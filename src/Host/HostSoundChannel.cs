@@ -34,7 +34,7 @@ internal sealed class HostSoundChannel
     /// Reused encode buffer; each packet is copied out of it before the next encode can overwrite
     /// it.
     /// </summary>
-    private readonly byte[] _scratch = new byte[1275];
+    private readonly byte[] _scratch = new byte[SoundWire.MaxPacketBytes];
     private int _bitrate;
     private readonly SoundSendQueue _queue = new();
     /// <summary>
@@ -64,7 +64,7 @@ internal sealed class HostSoundChannel
 
         // Asks for a small OS send buffer; if the socket is already closed or failing the setting
         // throws, and that is ignored here.
-        try { tcp.SendBufferSize = 16 * 1024; }
+        try { tcp.SendBufferSize = SoundWire.SendBufferBytes; }
         catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
     }
 
@@ -167,12 +167,12 @@ internal sealed class HostSoundChannel
                     var oldestAge = now - Volatile.Read(ref _lastAddAt);
                     // Example: one packet waiting whose last add was 45 ms ago goes alone; two
                     // waiting packets go together at once.
-                    if (waiting >= 2 || waiting > 0 && oldestAge >= LoneWaitMs)
+                    if (waiting >= SoundWire.PacketsPerMessage || waiting > 0 && oldestAge >= LoneWaitMs)
                     {
                         chosen.Clear();
                         // The queue may have emptied since Count was read; the loop simply decides
                         // again.
-                        if (!_queue.TryTake(2, chosen, out var firstSeq)) continue;
+                        if (!_queue.TryTake(SoundWire.PacketsPerMessage, chosen, out var firstSeq)) continue;
                         payloads.Clear(); foreach (var p in chosen) payloads.Add(p);
                         _link.Send(Msg.Sound, SoundWire.Packets(firstSeq, payloads));
                         // Example: firstSeq 7 with two packets makes next 9, the number the empty
@@ -183,7 +183,7 @@ internal sealed class HostSoundChannel
                     }
                     // While nothing is waiting, an empty message carrying the next number goes out
                     // every five seconds.
-                    if (waiting == 0 && now - lastSentAt >= 5000)
+                    if (waiting == 0 && now - lastSentAt >= SoundWire.KeepaliveMs)
                     {
                         _link.Send(Msg.Sound, SoundWire.Packets(next, []));
                         lastSentAt = now;
@@ -192,8 +192,8 @@ internal sealed class HostSoundChannel
                     // Example: one packet added 15 ms ago gives a 25 ms wait; with nothing waiting
                     // and 1200 ms since a send, the wait is 3800 ms. The clamp keeps the wait
                     // between 1 and 5000 ms.
-                    wait = waiting > 0 ? (int)(LoneWaitMs - oldestAge) : (int)(5000 - (now - lastSentAt));
-                    wait = Math.Clamp(wait, 1, 5000);
+                    wait = waiting > 0 ? (int)(LoneWaitMs - oldestAge) : (int)(SoundWire.KeepaliveMs - (now - lastSentAt));
+                    wait = Math.Clamp(wait, 1, SoundWire.KeepaliveMs);
                 }
                 // Sleeps until a new packet is fed or the wait runs out.
                 lock (_signal) if (_fed == seen && !IsClosed) Monitor.Wait(_signal, wait);
