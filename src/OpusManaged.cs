@@ -11,8 +11,8 @@ internal static class OpusManaged
   static OpusManaged() => Concentus.OpusCodecFactory.AttemptToUseNativeLibrary = false;
 
   /// <summary>An encoder at 48 kHz, two channels, for music (OPUS_APPLICATION_AUDIO).</summary>
-  public static Concentus.IOpusEncoder Encoder() => Concentus.OpusCodecFactory.CreateEncoder(48000, 2, Concentus.Enums.OpusApplication.OPUS_APPLICATION_AUDIO);
+  public static Concentus.IOpusEncoder Encoder() => Concentus.OpusCodecFactory.CreateEncoder(SoundWire.SampleRate, SoundWire.Channels, Concentus.Enums.OpusApplication.OPUS_APPLICATION_AUDIO);
 
   /// <summary>A decoder of what an encoder made at the same rate with the same number of channels.</summary>
-  public static Concentus.IOpusDecoder Decoder() => Concentus.OpusCodecFactory.CreateDecoder(48000, 2);
+  public static Concentus.IOpusDecoder Decoder() => Concentus.OpusCodecFactory.CreateDecoder(SoundWire.SampleRate, SoundWire.Channels);
 }

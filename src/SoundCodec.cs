@@ -35,11 +35,11 @@ internal sealed class SoundEncoder : IDisposable
       throw new ArgumentException($"Expected {Samples} samples, got {interleaved.Length}.", nameof(interleaved));
     // 1275 bytes is the largest packet a single Opus frame can produce, so a buffer of that size
     // is never too small.
-    if (packet.Length < 1275)
+    if (packet.Length < SoundWire.MaxPacketBytes)
       throw new ArgumentException("The packet buffer must hold 1275 bytes.", nameof(packet));
 
     // The frame size Concentus takes is per channel, 960, not the 1920 floats.
-    return _encoder.Encode(interleaved, 960, packet, packet.Length);
+    return _encoder.Encode(interleaved, SoundWire.FrameSamples, packet, packet.Length);
   }
 
   /// <summary>Frees the encoder; safe more than once.</summary>
@@ -80,7 +80,7 @@ internal sealed class SoundDecoder : IDisposable
     int samples;
     try
     {
-      samples = _decoder.Decode(packet, output, 960, false);
+      samples = _decoder.Decode(packet, output, SoundWire.FrameSamples, false);
     }
     catch (Exception) // A packet that will not decode gives nothing.
     {
@@ -88,7 +88,7 @@ internal sealed class SoundDecoder : IDisposable
     }
 
     // A count outside the frame is taken as nothing decoded; whatever the packet did not fill is cleared.
-    if (samples < 0 || samples > 960)
+    if (samples < 0 || samples > SoundWire.FrameSamples)
       samples = 0;
 
     // The decoder counts samples per channel, so twice that many floats were filled: 480 decoded

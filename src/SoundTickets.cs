@@ -20,7 +20,7 @@ internal sealed class SoundTickets<TSession> where TSession : class
     public byte[] Issue(TSession session, long nowMs)
     {
         // Drawn outside the lock, since it touches none of the shared state.
-        var ticket = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        var ticket = System.Security.Cryptography.RandomNumberGenerator.GetBytes(SoundWire.TicketBytes);
         lock (_lock)
         {
             _live.RemoveAll(e => ReferenceEquals(e.Session, session) || nowMs - e.IssuedMs > LifeMs);
@@ -33,7 +33,7 @@ internal sealed class SoundTickets<TSession> where TSession : class
     /// <returns>The session whose permission this was, or null; the permission is used up.</returns>
     public TSession? Redeem(ReadOnlySpan<byte> ticket, long nowMs)
     {
-        if (ticket.Length != 32) return null;
+        if (ticket.Length != SoundWire.TicketBytes) return null;
         lock (_lock)
         {
             Entry? match = null;
