@@ -24,10 +24,10 @@ internal static class Proto
     /// <summary>
     /// Read once when the type is first used; a later change of the variable is not seen.
     /// </summary>
-    public static int ListenPort { get; } = PortFromEnvironment("QUARATRA_PORT", 47811);
+    public static int ListenPort { get; } = PortFromEnvironment("QUARATRA_PORT", TcpPort);
 
     /// <summary>The UDP port discovery uses.</summary>
-    public static int DiscoveryPort { get; } = PortFromEnvironment("QUARATRA_DISCOVERY_PORT", 47810);
+    public static int DiscoveryPort { get; } = PortFromEnvironment("QUARATRA_DISCOVERY_PORT", UdpPort);
 
     public const int MaxHandshakeMessage = 8 * 1024;
     public const int MaxClientMessage = 4 * 1024 * 1024;                           // From the browser.
