@@ -39,7 +39,7 @@ internal static class Proto
     /// 134,217,728 pixels, half of a 16384×16384 square, so a picture within the side limit can
     /// still be too large.
     /// </summary>
-    public const long MaxSurfacePixels = 16384L * 8192;
+    public const long MaxSurfacePixels = MaxSurfaceSide * 8192;
 
     public const byte EncJpeg = 1, EncSolid = 2, EncLossless = 3, EncH264 = 4, EncFromVideo = 5;
 
