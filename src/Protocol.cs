@@ -71,7 +71,7 @@ internal static class QualityPresets
     };
 
     /// <summary>The place of a preset in the menu.</summary>
-    public static int MenuIndex(int preset) => Array.IndexOf(Menu, Math.Clamp(preset, 0, SlowConnection));
+    public static int MenuIndex(int preset) => Array.IndexOf(Menu, Math.Clamp(preset, Speed, SlowConnection));
 
     /// <summary>The bytes that are sent for a preset: up to Best a single byte; slow connection as Speed followed by
     /// its own number.</summary>
@@ -79,7 +79,7 @@ internal static class QualityPresets
     {
         preset = Math.Clamp(preset, Speed, SlowConnection);
         // A reader that looks only at the first byte sees Speed for slow connection.
-        return preset <= Best ? [(byte)preset] : [0, (byte)preset];
+        return preset <= Best ? [(byte)preset] : [Speed, (byte)preset];
     }
 
     /// <summary>
