@@ -325,7 +325,7 @@ internal sealed class Link : IDisposable
         // Reused across batches; each item needs at most three segments: header, payload and tag.
         var batch = new List<Item>(MaxBatch + MaxBulkBatch);
         var segments = new List<ArraySegment<byte>>(3 * (MaxBatch + MaxBulkBatch));
-        var scratch = new byte[(5 + TagSize) * (MaxBatch + MaxBulkBatch)]; // headers, and the tags
+        var scratch = new byte[(HeaderSize + TagSize) * (MaxBatch + MaxBulkBatch)]; // headers, and the tags
         try
         {
             while (true)
