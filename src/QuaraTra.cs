@@ -208,7 +208,7 @@ namespace QuaraTra
         /// </summary>
         sealed class Packet
         {
-            public string M { get; set; } = "QuaraTra";
+            public string M { get; set; } = Magic;
             public int V { get; set; } = 2;
             public string T { get; set; } = "b"; // q: who's there, b: answer, x: going away
             // What a computer announces about itself.
