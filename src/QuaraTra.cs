@@ -502,7 +502,7 @@ namespace QuaraTra
             // back to 47811.
             var cured = new Peer(p.Id, NetUtil.CleanName(p.Name, 64, "Unknown"),
                 NetUtil.CleanName(p.User, 48, ""), address,
-                p.Port is > 0 and < 65536 ? p.Port : 47811,
+                p.Port is > 0 and < 65536 ? p.Port : Proto.TcpPort,
                 p.Inc, p.Pw, p.Ask, seen, seen)
                 { SeenTick = nowTick, AddressTick = nowTick };
             // A listed id keeps its address while it was heard there within the last five seconds,
