@@ -464,7 +464,7 @@ namespace QuaraTra
             {
                 // The IPv4 address, not its IPv6-mapped form.
                 var nearAddress = from.Address.IsIPv4MappedToIPv6 ? from.Address.MapToIPv4() : from.Address;
-                if (_peers.TryGetValue(p.Id, out var p0) && p0.Address.Equals(nearAddress)
+                if (_peers.TryGetValue(p.Id, out var listed) && listed.Address.Equals(nearAddress)
                     && _peers.TryRemove(p.Id, out _)) { RaiseChanged(); SaidGoodbye?.Invoke(p.Id); }
                 return;
             }
@@ -492,15 +492,15 @@ namespace QuaraTra
             {
                 // Example: an address that already lists 4 ids loses its longest-silent one here,
                 // so with the new id it again holds 4. With 3 or fewer, none goes.
-                var grow = _peers.Values.Where(x => x.Address.Equals(address)).OrderBy(x => x.SeenTick).ToList();
-                for (int i = 0; i <= grow.Count - MaxPeersPerAddress; i++) _peers.TryRemove(grow[i].Id, out _);
+                var atAddress = _peers.Values.Where(x => x.Address.Equals(address)).OrderBy(x => x.SeenTick).ToList();
+                for (int i = 0; i <= atAddress.Count - MaxPeersPerAddress; i++) _peers.TryRemove(atAddress[i].Id, out _);
                 // When the list is full and the id isn't a known computer, the packet is dropped
                 // before anything is listed.
                 if (_peers.Count >= MaxPeers && !MakeRoomFor(p.Id)) return;
             }
             // Name and user are cleaned with limits of 64 and 48. A port outside 1..65535 falls
             // back to 47811.
-            var cured = new Peer(p.Id, NetUtil.CleanName(p.Name, 64, "Unknown"),
+            var heard = new Peer(p.Id, NetUtil.CleanName(p.Name, 64, "Unknown"),
                 NetUtil.CleanName(p.User, 48, ""), address,
                 p.Port is > 0 and < 65536 ? p.Port : Proto.TcpPort,
                 p.Inc, p.Pw, p.Ask, seen, seen)
@@ -508,7 +508,7 @@ namespace QuaraTra
             // A listed id keeps its address while it was heard there within the last five seconds,
             // unless it moves from Tailscale to the LAN.
             if (_peers.TryGetValue(p.Id, out var prev) && !prev.Address.Equals(address)
-                && nowTick - prev.AddressTick < 5000 && !MovesToLan(prev, cured)) return;
+                && nowTick - prev.AddressTick < 5000 && !MovesToLan(prev, heard)) return;
             // earlier is null for an id that isn't listed yet.
             Peer earlier = prev;
             // An address belongs to a single computer at any one time, so a hardware address said
@@ -516,19 +516,19 @@ namespace QuaraTra
             Peer sameAddress = earlier is not null && earlier.Address.Equals(address) ? earlier : null;
             // Hardware addresses are taken only from LAN senders. Any other sender gets none of
             // its own.
-            string withheld = NetUtil.IsLan(address) ? WakeOnLan.Normalize(p.Hw) : null;
+            string hwSaid = NetUtil.IsLan(address) ? WakeOnLan.Normalize(p.Hw) : null;
             // A hardware address that wasn't said this time is the one said before at this address; a new
             // one is taken over only once it has been said for HwAfterMs.
-            if (withheld == null) withheld = sameAddress?.HwSaid;
+            if (hwSaid == null) hwSaid = sameAddress?.HwSaid;
             // Example: a peer at one address uses Hw A and says B at tick 100000. since becomes
             // 100000 and Hw stays A. If B is still being said at 110000, since is kept and Hw
             // becomes B. Saying A again in between resets since.
-            long since = sameAddress != null && withheld == sameAddress.HwSaid
+            long since = sameAddress != null && hwSaid == sameAddress.HwSaid
                 ? sameAddress.HwSaidTick : nowTick;
-            string hw = withheld != null && (withheld == earlier?.Hw // already the one in use
+            string hw = hwSaid != null && (hwSaid == earlier?.Hw // already the one in use
                 || nowTick - since >= HwAfterMs) // said for long enough
-                    ? withheld : sameAddress?.Hw;
-            var n = cured with { Hw = hw, HwSaid = withheld, HwSaidTick = since };
+                    ? hwSaid : sameAddress?.Hw;
+            var n = heard with { Hw = hw, HwSaid = hwSaid, HwSaidTick = since };
             _peers[p.Id] = n;
             // earlier gets this packet's timestamps before the record comparison, so a packet that
             // only refreshes the times raises no Changed.
