@@ -116,7 +116,7 @@ internal static class AppInfo
         var plain = new System.Text.StringBuilder();
         // Flushes pending plain text as its own span before adding a styled one, keeping spans in
         // source order.
-        void go(string text, Look look)
+        void AddStyled(string text, Look look)
         {
             if (plain.Length > 0) { parts.Add((plain.ToString(), Look.Plain)); plain.Clear(); }
             parts.Add((text, look));
@@ -128,7 +128,7 @@ internal static class AppInfo
             if (line[i] is '`') { var e = line.IndexOf('`', i + 1); if (e > 0 && e > i + 1) { plain.Append(line, i + 1, e - i - 1); i = e; continue; } }
             // Bold needs a closing "**" with at least one character between; setting i to the
             // second closing '*' lets the loop's increment step past it.
-            if (line[i] is '*' && i + 1 < line.Length && line[i + 1] is '*') { var e = line.IndexOf("**", i + 2, StringComparison.Ordinal); if (e > 0 && e > i + 2) { go(line[(i + 2)..e], Look.Bold); i = e + 1; continue; } }
+            if (line[i] is '*' && i + 1 < line.Length && line[i + 1] is '*') { var e = line.IndexOf("**", i + 2, StringComparison.Ordinal); if (e > 0 && e > i + 2) { AddStyled(line[(i + 2)..e], Look.Bold); i = e + 1; continue; } }
             // An italic opener must start the line or follow a non-letter, non-digit, so a '*'
             // inside a word stays literal.
             if (line[i] is '*' && (i == 0 || !char.IsLetterOrDigit(line[i - 1])))
@@ -148,7 +148,7 @@ internal static class AppInfo
                 // The character after the opener must be neither whitespace nor '*', so "a * b"
                 // stays plain.
                 if (i + 1 < line.Length && !char.IsWhiteSpace(line[i + 1]) && line[i + 1] != '*')
-                { var e = Closing(line, i + 1); if (e > 0) { go(line[(i + 1)..e], Look.Italic); i = e; continue; } }
+                { var e = Closing(line, i + 1); if (e > 0) { AddStyled(line[(i + 1)..e], Look.Italic); i = e; continue; } }
             }
             // Any character not consumed by markup is buffered as plain text.
             plain.Append(line[i]);
