@@ -163,12 +163,12 @@ internal static class AppInfo
     /// section headings), each line its own paragraph, all in one text color.</summary>
     public static string ChangelogRtf(
         IReadOnlyList<(LineKind kind, string text)> lines,
-        (string face, float pt, bool bold) body, (string face, float pt, bool bold) section, (string face, float pt, bool bold) heading,
+        (string face, float pt, bool bold) body, (string face, float pt, bool bold) version, (string face, float pt, bool bold) heading,
         Color text)
     {
         // The order fixes the font numbers: \f0 body, \f1 the version-line face, \f2 the
         // section-heading face.
-        var faces = new[] { body, section, heading };
+        var faces = new[] { body, version, heading };
         var rtf = new System.Text.StringBuilder(@"{\rtf1\ansi\uc1\deff0{\fonttbl");
         // Face names are escaped like any other text.
         for (var i = 0; i < faces.Length; i++) rtf.Append($@"{{\f{i}\fnil {RtfText(faces[i].face)};}}");
