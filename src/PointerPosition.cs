@@ -86,18 +86,18 @@ internal static class ProcessWatch
     /// to another, gives a handle that is already signalled. Null when it cannot be told.</summary>
     public static System.Threading.WaitHandle? Open(string identity)
     {
-        var at = identity.Split('.');
+        var parts = identity.Split('.');
         // The identity must be a number and a start time joined by one dot, as Identity writes it;
         // anything else gives null.
-        if (at.Length != 2 || !int.TryParse(at[0], out var id) || !long.TryParse(at[1], out var started)) return null;
+        if (parts.Length != 2 || !int.TryParse(parts[0], out var id) || !long.TryParse(parts[1], out var started)) return null;
 
-        var access = OpenProcess(SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION, false, id);
+        var handle = OpenProcess(SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION, false, id);
         // Any failure other than no such process, such as refused access, answers null, since the
         // process cannot be told apart.
-        if (access.IsInvalid)
+        if (handle.IsInvalid)
         {
             var error = Marshal.GetLastWin32Error();
-            access.Dispose();
+            handle.Dispose();
             return error == ERROR_INVALID_PARAMETER                                // That process is no more.
                 ? new System.Threading.ManualResetEvent(true)
                 : null;
@@ -107,12 +107,12 @@ internal static class ProcessWatch
         {
             // The same number with another start time is another process. On a match Ended takes
             // the handle, and disposing Ended closes it.
-            if (Created(access.DangerousGetHandle()) == started)
-                return new Ended(access);                                          // Still the same process.
+            if (Created(handle.DangerousGetHandle()) == started)
+                return new Ended(handle);                                          // Still the same process.
         }
-        catch (Win32Exception) { access.Dispose(); return null; }
+        catch (Win32Exception) { handle.Dispose(); return null; }
 
-        access.Dispose();
+        handle.Dispose();
         return new System.Threading.ManualResetEvent(true);                        // That number is another one.
     }
 
