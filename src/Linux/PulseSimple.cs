@@ -893,8 +893,8 @@ internal sealed class TurboJpegDecoder
             if (w <= 0 || h <= 0 || w > width || h > height) return false;
             // Decoding uses the image's own w and h, not the caller's bounds; a nonzero result
             // that tjGetErrorCode reports as 0, a warning, still counts as success.
-            if (tjDecompress2(handle, jpeg, (nuint)length, dst, w, dstStride, h, TJPF_BGRA, TJERR_WARNING) != 0
-                && tjGetErrorCode(handle) != 0)
+            if (tjDecompress2(handle, jpeg, (nuint)length, dst, w, dstStride, h, TJPF_BGRA, 0) != 0
+                && tjGetErrorCode(handle) != TJERR_WARNING)
                 throw new InvalidDataException("JPEG decoding failed: " + TurboJpeg.ErrorText(handle));
             return true;
         }
