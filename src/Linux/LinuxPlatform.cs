@@ -148,22 +148,22 @@ internal sealed unsafe class LinuxPlatform : IHostPlatform
         public void Button(Rectangle area, int button, bool down, int nx, int ny)
         {
             // 0 left, 1 middle, 2 right, 3 back, 4 forward.
-            uint x = button switch { 0 => 1, 1 => 2, 2 => 3, 3 => 8, 4 => 9, _ => 0 };
-            if (x == 0) return;
+            uint xButton = button switch { 0 => 1, 1 => 2, 2 => 3, 3 => 8, 4 => 9, _ => 0 };
+            if (xButton == 0) return;
             Move(area, nx, ny);
-            if (down) _buttons.Add(x); else _buttons.Remove(x);
-            Done(XTestFakeButtonEvent(display, x, down ? 1 : 0, 0));
+            if (down) _buttons.Add(xButton); else _buttons.Remove(xButton);
+            Done(XTestFakeButtonEvent(display, xButton, down ? 1 : 0, 0));
         }
 
         public void Wheel(Rectangle area, int delta, bool horizontal, int nx, int ny)
         {
             Move(area, nx, ny);
             // 120 a notch; X has a button a direction: 4 up, 5 down, 6 left, 7 right.
-            uint x = horizontal ? (delta > 0 ? 7u : 6u) : (delta > 0 ? 4u : 5u);
+            uint xButton = horizontal ? (delta > 0 ? 7u : 6u) : (delta > 0 ? 4u : 5u);
             for (int n = Math.Max(1, Math.Abs(delta) / 120); n > 0; n--)
             {
-                XTestFakeButtonEvent(display, x, 1, 0);
-                Done(XTestFakeButtonEvent(display, x, 0, 0));
+                XTestFakeButtonEvent(display, xButton, 1, 0);
+                Done(XTestFakeButtonEvent(display, xButton, 0, 0));
             }
         }
 
