@@ -104,12 +104,12 @@ internal static class ClipboardFormats
   /// Multiplies in long so large sides cannot overflow.
   /// </summary>
   public static bool Allowed(int width, int height) =>
-    width > 0 && height > 0 && (long)width * height <= 40000000L;
+    width > 0 && height > 0 && (long)width * height <= ClipboardLimits.MaxPixels;
 
   public static bool? PictureFits(ReadOnlySpan<byte> block, bool png) =>
     (png ? PngSize(block) : DibSize(block)) is { } size
       ? Allowed(size.Width, size.Height)
-        && block.Length <= (png ? 104857600L : 160004096L)
+        && block.Length <= (png ? ClipboardLimits.MaxBytes : 160004096L)
       : null;
 
   public static (int Width, int Height)? DibSize(ReadOnlySpan<byte> dib)
