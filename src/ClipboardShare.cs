@@ -218,7 +218,7 @@ internal sealed class ClipboardShare {
         Log.Write($"A copy did not go to {_peerName}: {why}");
 
         // says why; leaves the copy on the clipboard
-        if (why == "The copy is too large for the clipboard.") {
+        if (why == ClipboardLimits.TooLarge) {
             _notice(TooLargeNotice(picture));
             return;
         }
