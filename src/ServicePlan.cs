@@ -324,8 +324,8 @@ internal static class ServicePlan {
         => win32ExitCode switch {
             0 => "The lock-screen service started, then stopped.",
             ServiceSpecificError => serviceExitCode switch {
-                1 => "The lock-screen service started, then stopped: its settings folder (" + ServicePaths.DataFolder + ") may be changed by others than administrators, so it doesn't use it. Opening that folder in File Explorer and clicking Continue does this.",
-                2 => "The lock-screen service started, then stopped: something it needs failed. \"QuaraTra.exe --service-status\", run from a command prompt as administrator, shows the end of its log.",
+                ExitFolderNotUsable => "The lock-screen service started, then stopped: its settings folder (" + ServicePaths.DataFolder + ") may be changed by others than administrators, so it doesn't use it. Opening that folder in File Explorer and clicking Continue does this.",
+                ExitCouldNotStart => "The lock-screen service started, then stopped: something it needs failed. \"QuaraTra.exe --service-status\", run from a command prompt as administrator, shows the end of its log.",
                 _ => "The lock-screen service started, then stopped (its error " + serviceExitCode + ")."
             },
             _ => "The lock-screen service started, then stopped (error " + win32ExitCode + ")."
