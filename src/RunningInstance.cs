@@ -32,8 +32,8 @@ internal sealed class RunningInstance : IDisposable
         // BinaryWriter writes a length prefix before the characters, which Version reads back with
         // ReadString.
         using (var stream = _version.CreateViewStream())
-            using (var out_ = new BinaryWriter(stream))
-                out_.Write(version.Length <= 40 ? version : version[..40]); // at most 40 characters
+            using (var writer = new BinaryWriter(stream))
+                writer.Write(version.Length <= 40 ? version : version[..40]); // at most 40 characters
 
         // Auto-reset: each Set releases one wait, and with executeOnlyOnce false the callback runs
         // again on a pool thread for every later request.
@@ -50,8 +50,8 @@ internal sealed class RunningInstance : IDisposable
         {
             using var file = MemoryMappedFile.OpenExisting(VersionName(scope), MemoryMappedFileRights.Read);
             using var stream = file.CreateViewStream(0, 0, MemoryMappedFileAccess.Read);
-            using var in_ = new BinaryReader(stream);
-            var version = in_.ReadString();
+            using var reader = new BinaryReader(stream);
+            var version = reader.ReadString();
             // A zero-length version is treated the same as no instance.
             return version.Length == 0 ? null : version;
         }
