@@ -22,13 +22,13 @@ internal static class LineEnds
         added++;
     if (added == 0)
       return text;
-    var bytes = new System.Text.StringBuilder(text.Length + added);
+    var result = new System.Text.StringBuilder(text.Length + added);
     for (int i = 0; i < text.Length; i++)
     {
       if (text[i] is '\n' && (i == 0 || text[i - 1] != '\r'))
-        bytes.Append('\r');
-      bytes.Append(text[i]);
+        result.Append('\r');
+      result.Append(text[i]);
     }
-    return bytes.ToString();
+    return result.ToString();
   }
 }
