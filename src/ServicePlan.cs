@@ -23,8 +23,8 @@ internal static class ServicePaths {
     /// The settings folder, in ProgramData.
     public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ServiceName);
     /// <summary>
-    /// Lives inside DataFolder, so the RemoveDataFolder step of removal takes this file with it;
-    /// SaveHostSettings is planned just before that.
+    /// Lives inside DataFolder, so the DeleteDataFolder step of removal takes this file with it;
+    /// ExportHostSettings is planned just before that.
     /// </summary>
     public static string HostFile => Path.Combine(DataFolder, "host.json");
 

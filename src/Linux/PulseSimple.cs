@@ -529,7 +529,7 @@ internal static class SessionLock
         string id = choice.SessionId;
         bool acted = false;
         bool? locked = null;
-        // The logind route needs the Logind way, a session id and a loginctl that exits 0;
+        // The logind route needs the Session way, a session id and a loginctl that exits 0;
         // otherwise control goes straight to xdg-screensaver.
         if (choice.Way == LockTarget.Way.Session && id != null && Run(null, "loginctl", "lock-session", id) != null)
         {
